@@ -63,11 +63,8 @@ public partial class MainWindow : Window
             FileEntry fe => fe.IsPinned,
             _ => false,
         };
-        if (row is Avalonia.Controls.Control c)
-        {
-            if (pinned) c.Classes.Add("pinned");
-            else c.Classes.Remove("pinned");
-        }
+        if (pinned) row.Classes.Add("pinned");
+        else row.Classes.Remove("pinned");
     }
 
     private void PathBox_TextChanged(object? sender, TextChangedEventArgs e)
