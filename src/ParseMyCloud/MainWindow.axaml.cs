@@ -84,7 +84,7 @@ public partial class MainWindow : Window
             || candidate.StartsWith(root + "/", StringComparison.OrdinalIgnoreCase);
     }
 
-    private async void MailboxHelpLink_Click(object? sender, Avalonia.Input.PointerPressedEventArgs e)
+    private async void MailboxHelpLink_Click(object? sender, PointerPressedEventArgs e)
     {
         var help = new HelpWindow(HelpWindow.Section.Mailbox);
         await help.ShowDialog(this);
@@ -369,7 +369,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void BrivaRiaLogo_Click(object? sender, Avalonia.Input.PointerPressedEventArgs e)
+    private async void BrivaRiaLogo_Click(object? sender, PointerPressedEventArgs e)
     {
         try { Shell.OpenUrl("https://brivaria.example"); }
         catch (Exception ex) { await MessageDialog.Show(this, "Could not open browser", ex.Message); }
